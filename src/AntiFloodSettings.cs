@@ -29,14 +29,16 @@ namespace AntiFloodSettings
         public ThrottleUrl[] BlackUrls { get; set; }
         public bool IsWhiteIP(string ip)
         {
-            // Built lazily from WhiteIPs on first use; matching is exact and case-sensitive.
+            // Built lazily from WhiteIPs on first use and published only when full; matching is
+            // exact and case-sensitive.
             if (wIPs == null)
             {
-                wIPs = new HashSet<string>();
+                var ips = new HashSet<string>();
                 foreach (var wip in WhiteIPs)
                 {
-                    wIPs.Add(wip);
+                    ips.Add(wip);
                 }
+                wIPs = ips;
             }
             return wIPs.Contains(ip);
         }
@@ -76,6 +78,14 @@ namespace AntiFloodSettings
                     // default regex.
                     if (bUrls == null)
                     {
+                        // The default regex is built before bUrls is set, so it exists whenever bUrls
+                        // is non-null.
+                        if(DefaultThrottle != null)
+                        {
+                            regexDefaultThrottle = new Regex(DefaultThrottle.Lookup,
+                                        RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
+                        }
+
                         bUrls = new List<KeyValuePair<Regex, ThrottleUrl>>();
                         lock (bUrls)
                         {
@@ -88,14 +98,6 @@ namespace AntiFloodSettings
                                             RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant),
                                         burl));
                             }
-                        }
-
-                        // The default regex is built in the same pass so it exists whenever bUrls
-                        // is non-null.
-                        if(DefaultThrottle != null)
-                        {
-                            regexDefaultThrottle = new Regex(DefaultThrottle.Lookup,
-                                        RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
                         }
                     }
                 }

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Web;
 using System.Web.Hosting;
 using Xunit;
@@ -100,6 +102,29 @@ namespace AntiFloodSettings.Tests
             var settings = new AntiFloodModuleSettings { BlackUrls = new[] { Rule("^/login") } };
 
             Assert.Null(settings.IsBlackUrl("/home", Context()));
+        }
+
+        [Fact]
+        public void ConcurrentFirstCallsSeeTheWholeLists()
+        {
+            var misses = 0;
+            for (var round = 0; round < 50; round++)
+            {
+                var settings = new AntiFloodModuleSettings
+                {
+                    WhiteIPs = Enumerable.Range(0, 2000).Select(i => "10.0." + i).ToArray(),
+                    BlackUrls = Enumerable.Range(0, 100).Select(i => Rule("^/r" + i + "$")).ToArray(),
+                    DefaultThrottle = Rule("(a|b)+.*x.*y.*z" + round)
+                };
+                var threads = Enumerable.Range(0, 8).Select(t => new Thread(() =>
+                {
+                    if (!settings.IsWhiteIP("10.0.1999")) Interlocked.Increment(ref misses);
+                    if (settings.IsBlackUrl("abxyz" + round, Context()) == null) Interlocked.Increment(ref misses);
+                })).ToArray();
+                foreach (var thread in threads) thread.Start();
+                foreach (var thread in threads) thread.Join();
+            }
+            Assert.Equal(0, misses);
         }
 
         [Fact]
