@@ -69,10 +69,9 @@ namespace AntiFloodSettings.Tests
             Assert.Equal("bob", login.PostLookup[0].Value);
             Assert.Equal(TimeSpan.FromSeconds(10), login.Throttle.Time);
             Assert.Equal(5, login.Throttle.Count);
-            var pattern = settings.DefaultThrottle.UrlKey;
             Assert.Equal("/xPOST a=2", settings.DefaultThrottle.GetKey("/x?y=1 POST a=2"));
             Assert.Equal("/x", settings.DefaultThrottle.GetKey("/x?y=1"));
-            Assert.Equal(pattern, login.UrlKey);
+            Assert.Equal(settings.DefaultThrottle.UrlKey, login.UrlKey);
             Assert.Equal(@"^(?<a>/api/\w+)", settings.BlackUrls[1].UrlKey);
         }
 
