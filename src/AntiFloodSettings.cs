@@ -78,20 +78,20 @@ namespace AntiFloodSettings
                     // default regex.
                     if (bUrls == null)
                     {
-                        // The default regex is built before bUrls is set, so it exists whenever bUrls
-                        // is non-null.
+                        // The default regex and the full rule list are built before bUrls is set, so
+                        // a caller that sees bUrls non-null has both.
                         if(DefaultThrottle != null)
                         {
                             regexDefaultThrottle = new Regex(DefaultThrottle.Lookup,
                                         RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
                         }
 
-                        bUrls = new List<KeyValuePair<Regex, ThrottleUrl>>();
-                        lock (bUrls)
+                        var rules = new List<KeyValuePair<Regex, ThrottleUrl>>();
+                        lock (rules)
                         {
                             foreach (var burl in BlackUrls)
                             {
-                                bUrls.Add(
+                                rules.Add(
                                     new KeyValuePair<Regex, ThrottleUrl>(
                                         new Regex(
                                             burl.Lookup,
@@ -99,6 +99,7 @@ namespace AntiFloodSettings
                                         burl));
                             }
                         }
+                        bUrls = rules;
                     }
                 }
             }
