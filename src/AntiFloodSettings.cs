@@ -288,9 +288,9 @@ namespace AntiFloodSettings
                 }
                 else
                 {
-                    if (!System.Text.RegularExpressions.Regex.IsMatch(posted, plookup.Value,
-                            System.Text.RegularExpressions.RegexOptions.IgnoreCase
-                            | System.Text.RegularExpressions.RegexOptions.CultureInvariant))
+                    if (!Regex.IsMatch(posted, plookup.Value,
+                            RegexOptions.IgnoreCase
+                            | RegexOptions.CultureInvariant))
                         return false;
                 }
             }
