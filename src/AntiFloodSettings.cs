@@ -251,7 +251,7 @@ namespace AntiFloodSettings
             foreach (Group item in match.Groups)
             {
                 if (!string.IsNullOrEmpty(item.Name) &&
-                    !int.TryParse(item.Name, out int i))
+                    !int.TryParse(item.Name, out _))
                     key += item.Value;
             }
 
