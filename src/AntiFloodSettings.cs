@@ -87,17 +87,14 @@ namespace AntiFloodSettings
                         }
 
                         var rules = new List<KeyValuePair<Regex, ThrottleUrl>>();
-                        lock (rules)
+                        foreach (var burl in BlackUrls)
                         {
-                            foreach (var burl in BlackUrls)
-                            {
-                                rules.Add(
-                                    new KeyValuePair<Regex, ThrottleUrl>(
-                                        new Regex(
-                                            burl.Lookup,
-                                            RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant),
-                                        burl));
-                            }
+                            rules.Add(
+                                new KeyValuePair<Regex, ThrottleUrl>(
+                                    new Regex(
+                                        burl.Lookup,
+                                        RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant),
+                                    burl));
                         }
                         bUrls = rules;
                     }
